@@ -55,7 +55,7 @@ internal static class Program
             try{UpdateFiles.Install(update,game,UpdateFiles.Hash(update));throw new Exception("Accepted invalid EXE");}
             catch(InvalidDataException){}   // Hash matches, but the PE check prevents replacing the working EXE.
             string gameHash=UpdateFiles.Hash(game);
-            Manifest.Parse("{\"version\":\"167\",\"url\":\"https://game.example/game.exe\",\"sha256\":\""+gameHash+"\"}");
+            Manifest.Parse("{\"version\":\"167\",\"url\":\"https://updates.example/game.exe\",\"sha256\":\""+gameHash+"\"}");
             try{Manifest.Parse("{}");throw new Exception("Accepted invalid manifest");}
             catch(InvalidDataException){}
             File.WriteAllText(log,"PASS: manifest validation, rejected hash preserves game, atomic replacement, invalid EXE rejected.");
