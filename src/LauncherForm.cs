@@ -120,7 +120,7 @@ internal sealed class LauncherForm : Form
                 }
 
                 // A missing executable counts as different, so it is downloaded.
-                bool same = false; if (File.Exists(game)) { status.Text="Ověřuji nainstalovanou hru…"; var h = await Task.Run(Hash); token.ThrowIfCancellationRequested(); same = string.Equals(h, manifest.sha256, StringComparison.OrdinalIgnoreCase); }
+                bool same = false; if (File.Exists(game)) { status.Text="Ověřuji nainstalovanou hru…"; var installedHash = await Task.Run(Hash); token.ThrowIfCancellationRequested(); same = string.Equals(installedHash, manifest.sha256, StringComparison.OrdinalIgnoreCase); }
                 if (!same)
                 {
                     // The random name in the game folder keeps parallel or leftover downloads from
